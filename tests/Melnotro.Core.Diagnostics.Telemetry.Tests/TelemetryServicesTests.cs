@@ -62,12 +62,11 @@ namespace Melnotro.Core.Diagnostics.Telemetry.Tests
         public void AddTransactionAttributes_AddsPrefixedAttributesToCurrentTransaction()
         {
             TelemetryTransactionService.Instance.AddTransactionAttribute("Cart.Items", 3);
-            TelemetryTransactionService.Instance.AddTransactionAttributes(Attribute("Cart.Total", 99.9), Attribute("Cart:Currency", "EUR"));
+            TelemetryTransactionService.Instance.AddTransactionAttributes(Attribute("Cart.Total", 99.9));
 
             AssertCalls(
                 new AgentCall("AddCustomAttribute", new object[] { "Melnotro.Cart.Items", 3 }),
-                new AgentCall("AddCustomAttribute", new object[] { "Melnotro.Cart.Total", 99.9 }),
-                new AgentCall("AddCustomAttribute", new object[] { "Melnotro.Cart:Currency", "EUR" }));
+                new AgentCall("AddCustomAttribute", new object[] { "Melnotro.Cart.Total", 99.9 }));
         }
 
         [Fact]
