@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using NewRelic.Api.Agent;
 using Melnotro.Core.Diagnostics.Telemetry.Helpers;
-using Environment = System.Environment;
 
 namespace Melnotro.Core.Diagnostics.Telemetry.Services
 {

@@ -1,7 +1,5 @@
 using System;
 using System.Text.RegularExpressions;
-using NewRelic.Api.Agent;
-using Environment = System.Environment;
 
 namespace Melnotro.Core.Diagnostics.Telemetry.Services
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using NewRelic.Api.Agent;
 using Melnotro.Core.Diagnostics.Telemetry.Helpers;
-using Environment = System.Environment;
 
 namespace Melnotro.Core.Diagnostics.Telemetry.Services
 {
