@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Melnotro.Core.Diagnostics.Telemetry.Helpers;
+using Melnotro.Core.Diagnostics.Telemetry.Models.Constants;
 
 namespace Melnotro.Core.Diagnostics.Telemetry.Services
 {
@@ -33,7 +34,7 @@ namespace Melnotro.Core.Diagnostics.Telemetry.Services
 
         public TelemetryEventService(bool enableCollection)
         {
-            isEnabled = enableCollection && string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("MELNOTRO_TELEMETRY_EVENTS_DISABLE"));
+            isEnabled = enableCollection && string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(EnvironmentVariables.GlobalEventsKillswitch));
             attributeNameValidator = new AttributeNameValidator();
         }
 

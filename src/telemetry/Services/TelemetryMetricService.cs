@@ -1,5 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
+using Melnotro.Core.Diagnostics.Telemetry.Models.Constants;
 
 namespace Melnotro.Core.Diagnostics.Telemetry.Services
 {
@@ -26,7 +27,7 @@ namespace Melnotro.Core.Diagnostics.Telemetry.Services
 
         public TelemetryMetricService(bool enableCollection)
         {
-            isEnabled = enableCollection && string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("MELNOTRO_TELEMETRY_METRICS_DISABLE"));
+            isEnabled = enableCollection && string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(EnvironmentVariables.GlobalMetricsKillswitch));
         }
 
         public void AddRecord(string category, string name, float value)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Melnotro.Core.Diagnostics.Telemetry.Helpers;
+using Melnotro.Core.Diagnostics.Telemetry.Models.Constants;
 
 namespace Melnotro.Core.Diagnostics.Telemetry.Services
 {
@@ -36,7 +37,7 @@ namespace Melnotro.Core.Diagnostics.Telemetry.Services
 
         public TelemetryTransactionService(bool enableCollection)
         {
-            isEnabled = enableCollection && string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("MELNOTRO_TELEMETRY_TRANSACTIONS_DISABLE"));
+            isEnabled = enableCollection && string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(EnvironmentVariables.GlobalTransactionsKillswitch));
             attributeNameValidator = new AttributeNameValidator();
         }
 
