@@ -52,7 +52,7 @@ namespace Melnotro.Core.Diagnostics.Telemetry.Services
 
         private static string BuildMetricName(string category, string name)
         {
-            var finalMetricName = CategoryPrefix + category + @"/" + name;
+            var finalMetricName = CategoryPrefix + category + "/" + name;
 
             ValidateMetricName(finalMetricName);
 

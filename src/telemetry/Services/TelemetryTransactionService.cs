@@ -71,9 +71,7 @@ namespace Melnotro.Core.Diagnostics.Telemetry.Services
 
         private string BuildAttributeName(string name)
         {
-            const string prefix = AttributeNamePrefix;
-
-            return prefix + name;
+            return AttributeNamePrefix + name;
         }
 
         private void ValidateAttributeName(string name)
